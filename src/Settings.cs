@@ -1,0 +1,40 @@
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Diagnostics.CodeAnalysis;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Net.Http;
+using System.Runtime.ExceptionServices;
+using System.Runtime.CompilerServices;
+using System.Threading.Channels;
+using System.Runtime.Versioning;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace MelviLia;
+
+/// <summary>
+/// String options default to empty rather than null. Token, Code and SourceIdentity can still be
+/// set after construction, while the rest are fixed once initialized.
+/// </summary>
+sealed record Settings
+{
+    public string BaseUrl { get; init; } = "";
+    public bool Cloud { get; init; }
+    public string Token { get; set; } = "";
+    public string Code { get; set; } = "";
+    public string Username { get; init; } = "";
+    public string Password { get; init; } = "";
+    public string Identity { get; init; } = "";
+    public string DisplayName { get; init; } = "Unreal Camera";
+    public string SourceId { get; init; } = "";
+    public string SourceIdentity { get; set; } = "";
+    /// <summary>
+    /// Publish, Alpha and AutoNdi are on unless turned off, and ReceiveAlpha starts off.
+    /// </summary>
+    public bool Publish { get; init; } = true;
+    public bool Alpha { get; init; } = true;
+    public bool AutoNdi { get; init; } = true;
+    public bool ReceiveAlpha { get; init; }
+    public int Fps { get; init; } = 30;
+}
