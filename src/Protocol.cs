@@ -9,7 +9,7 @@ static class Wire
  /// under this limit.
  /// </summary>
  public const int MaxPacket=33_178_624;public static readonly JsonSerializerOptions Json=new(JsonSerializerDefaults.Web);
- public static async Task<Packet> Read(Stream stream,CancellationToken ct)
+ public static async Task<Packet> Read(Stream stream,CancellationToken ct=default)
  {
   // Frame layout is a little-endian int32 length that counts the kind byte and payload, then the
   // kind byte (1 to 4), then the payload.

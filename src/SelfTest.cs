@@ -35,7 +35,7 @@ internal static class SelfTest
             Check(alpha.Push(false, near, 2, 2, 1000).Data.Where((_, i) => i >= 16 && (i - 16) % 4 == 3).All(v => v == 0), "Missing mask is transparent");
             alpha.Push(true, far, 2, 2, 1000);
             Check(alpha.Push(false, near, 2, 2, 1000).Data[16..].SequenceEqual(source), "Fill/mask round trip");
-            Check(alpha.Push(false, near, 2, 2, 200_000).Data[19] == 0, "Stale mask rejected");
+            Check(alpha.Push(false, near, 2, 2, 200_000).Data[23] == 0, "Stale mask rejected");
             // A fresh Alpha must not reuse the mask held by the earlier instance, since byte 23
             // carries alpha 85 in source.
             Check(new Alpha(true).Push(false, near, 2, 2, 1000).Data[23] == 0, "New generation has no previous mask");
@@ -85,8 +85,8 @@ internal static class SelfTest
                 var bytes = staged.ToArray();
                 var split = i % 2 == 0;
                 // The read starts before any byte is sent, so it must reassemble the frame from
-                // one-byte writes. Even passes send the whole frame; odd passes drop its last
-                // byte.
+                // one-byte writes. Even passes drop its last byte; odd passes send the whole
+                // frame.
                 var read = Wire.Read(server.GetStream(), lifetime.Token);
                 var sendLength = split ? bytes.Length - 1 : bytes.Length;
                 for (var offset = 0; offset < sendLength; offset++)

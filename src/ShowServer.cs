@@ -9,7 +9,7 @@ sealed class ShowServerApi:IDisposable
  readonly Settings config; readonly HttpClient http; readonly Action<Packet> emit;
  public ShowServerApi(Settings settings,Action<Packet> output,HttpMessageHandler?handler=null)
  {config=settings;emit=output;var u=new Uri(settings.BaseUrl.TrimEnd('/')+"/");if(u.Scheme is not("http" or "https")||(settings.Cloud&&u.Scheme!="https")||!string.IsNullOrEmpty(u.UserInfo))throw new ArgumentException("Cloud requires HTTPS; LAN requires HTTP(S), without URL credentials");http=handler==null?new(new HttpClientHandler{AllowAutoRedirect=false}):new(handler);http.BaseAddress=u;http.Timeout=TimeSpan.FromSeconds(15);}
- public async Task Authenticate(CancellationToken ct)
+ public async Task Authenticate(CancellationToken ct=default)
  {
   if(!string.IsNullOrEmpty(config.Token))return;
   // The cloud code is single use, so it is cleared after redemption. The new token is sent to the
@@ -19,7 +19,7 @@ sealed class ShowServerApi:IDisposable
   // An empty token field in the reply counts as a failed sign-in, not a usable session.
   if(config.Token.Length==0)throw new CredentialException();
  }
- public async Task<JsonNode> Send(string method,string path,object?body,CancellationToken ct,bool authenticated=true)
+ public async Task<JsonNode> Send(string method,string path,object?body=null,CancellationToken ct=default,bool authenticated=true)
  {
   // Authenticated cloud calls go through the proxy prefix. Sign-in calls pass authenticated=false,
   // so they skip both the proxy and recursion.
