@@ -60,7 +60,7 @@ static class Program
                 queue?.Writer.TryWrite(packet);
             }
         }
-        catch (Exception error) when (error is EndOfStreamException or IOException) { }
+        catch (IOException) { }
         cancel.Cancel();
         foreach (var task in tasks) try { await task; } catch (Exception error) when (error is OperationCanceledException or IOException) { }
         return 0;

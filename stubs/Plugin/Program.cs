@@ -27,7 +27,7 @@ await Send(new(1, settings));
 var reader = Task.Run(async () =>
 {
     try { while (true) Console.WriteLine(Describe(await Wire.Read(stream))); }
-    catch (Exception error) when (error is EndOfStreamException or IOException) { }
+    catch (IOException) { }
 });
 using var stop = new CancellationTokenSource();
 var frames = (bool?)config["publish"] ?? true ? Task.Run(async () =>
