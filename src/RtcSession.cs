@@ -1,9 +1,7 @@
 using LiveKit.Rtc;
 using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 using System.Threading.Channels;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 
 namespace MelviLia;
 

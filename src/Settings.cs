@@ -1,16 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.Diagnostics.CodeAnalysis;
-using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Net.Http;
-using System.Runtime.ExceptionServices;
-using System.Runtime.CompilerServices;
-using System.Threading.Channels;
-using System.Runtime.Versioning;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace MelviLia;
 
 /// <summary>
