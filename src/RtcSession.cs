@@ -48,7 +48,7 @@ internal sealed class RtcSession(Settings config, Action<Packet> emit)
                     {
                         // Payloads over 15000 bytes are dropped, matching the limit used when
                         // publishing.
-                        if (generation.IsCancellationRequested || e.Data.Length > 15f*1000) return;
+                        if (generation.IsCancellationRequested || e.Data.Length > 15_000) return;
                         output(new(4, JsonSerializer.SerializeToUtf8Bytes(new DataMessage(e.Topic ?? "", e.Data, e.Kind == LiveKit.Proto.DataPacketKind.KindReliable, e.Participant?.Identity ?? ""), Wire.Json)));
                     };
                     if (!publish)
@@ -218,8 +218,8 @@ internal sealed class RtcSession(Settings config, Action<Packet> emit)
         {
             // Frames below 2×2 are skipped.
             var frame = e.Frame; if (ct.IsCancellationRequested) break; if (frame.Width < 2 || frame.Height < 2) continue;
-            byte[] rgba = frame.Type == LiveKit.Proto.VideoBufferType.Bgra ? frame.DataBytes : frame.Convert(LiveKit.Proto.VideoBufferType.Bgra).DataBytes;
-            var packet = alpha.Push(maskTrack, rgba, frame.Width, frame.Height, e.TimestampUs);
+            byte[] bgra = frame.Type == LiveKit.Proto.VideoBufferType.Bgra ? frame.DataBytes : frame.Convert(LiveKit.Proto.VideoBufferType.Bgra).DataBytes;
+            var packet = alpha.Push(maskTrack, bgra, frame.Width, frame.Height, e.TimestampUs);
             if (packet != null) output(packet);
         }
     }
