@@ -27,17 +27,17 @@ internal static class SelfTest
         try
         {
             var source = new byte[] { 10, 20, 30, 0, 50, 60, 70, 85, 80, 90, 100, 170, 110, 120, 130, 255 };
-            Alpha.Split(source, out var near, out var far);
+            Alpha.Split(source, out var color, out var mask);
             var alpha = new Alpha(true);
             // Pixels start at offset 16, four bytes each with alpha last. With no mask pushed yet,
             // every alpha must be 0.
-            Check(alpha.Push(false, near, 2, 2, 1000).Data.Where((_, i) => i >= 16 && (i - 16) % 4 == 3).All(v => v == 0), "Missing mask is transparent");
-            alpha.Push(true, far, 2, 2, 1000);
-            Check(alpha.Push(false, near, 2, 2, 1000).Data[16..].SequenceEqual(source), "Fill/mask round trip");
-            Check(alpha.Push(false, near, 2, 2, 200_000).Data[23] == 0, "Stale mask rejected");
+            Check(alpha.Push(false, color, 2, 2, 1000).Data.Where((_, i) => i >= 16 && (i - 16) % 4 == 3).All(v => v == 0), "Missing mask is transparent");
+            alpha.Push(true, mask, 2, 2, 1000);
+            Check(alpha.Push(false, color, 2, 2, 1000).Data[16..].SequenceEqual(source), "Fill/mask round trip");
+            Check(alpha.Push(false, color, 2, 2, 200_000).Data[23] == 0, "Stale mask rejected");
             // A fresh Alpha must not reuse the mask held by the earlier instance, since byte 23
             // carries alpha 85 in source.
-            Check(new Alpha(true).Push(false, near, 2, 2, 1000).Data[23] == 0, "New generation has no previous mask");
+            Check(new Alpha(true).Push(false, color, 2, 2, 1000).Data[23] == 0, "New generation has no previous mask");
 
             var candidateJson = JsonNode.Parse("{\"rtcUrl\":\"wss://cloud/livekit/key\",\"directRtcUrls\":[\"ws://venue:7880\",\"ws://venue:7880\",\"file:///bad\"]}")!;
             // The file URL is dropped, and the repeated direct URL is kept once.
@@ -54,12 +54,12 @@ internal static class SelfTest
             var queue = Wire.Queue(1);
             // TryWrite on a one-slot queue never waits, and only the last of the 1000 frames may
             // remain.
-            for (var i = 0; i < 1000; i++) queue.Writer.TryWrite(new Packet((byte)2, BitConverter.GetBytes(i)));
+            for (var i = 0; i < 1000; i++) queue.Writer.TryWrite(new Packet(2, BitConverter.GetBytes(i)));
             Check(queue.Reader.TryRead(out var newest) && BitConverter.ToInt32(newest.Data) == 999 && !queue.Reader.TryRead(out _), "Video queue keeps newest frame");
 
             // The header has type 2 and nothing follows it, so each length must raise
             // InvalidDataException from the header alone.
-            foreach (var length in new[] { -1, 0, 33178625, int.MaxValue })
+            foreach (var length in new[] { -1, 0, Wire.MaxPacket + 1, int.MaxValue })
             {
                 var header = new byte[5];
                 BinaryPrimitives.WriteInt32LittleEndian(header, length);
@@ -136,7 +136,7 @@ internal static class SelfTest
         {
             Paths.Add(request.RequestUri!.AbsolutePath);
             var payload = request.RequestUri.AbsolutePath.EndsWith("redeem") ? "{\"sessionToken\":\"session\"}" : "[]";
-            return Task.FromResult(new HttpResponseMessage((HttpStatusCode)(Unauthorized ? 401 : 200))
+            return Task.FromResult(new HttpResponseMessage(Unauthorized ? HttpStatusCode.Unauthorized : HttpStatusCode.OK)
             { Content = new StringContent(payload, Encoding.UTF8, "application/json") });
         }
     }
