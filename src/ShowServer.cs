@@ -35,7 +35,7 @@ sealed class ShowServerApi:IDisposable
   if(!response.IsSuccessStatusCode)throw new HttpRequestException($"ShowServer HTTP {(int)response.StatusCode}");
   // DELETE replies are never parsed, so an empty body is accepted.
   if(method=="DELETE")return new JsonObject();
-  return (JsonNode.Parse(await response.Content.ReadAsStringAsync(ct))??throw new InvalidDataException("Empty ShowServer response"));
+  return JsonNode.Parse(await response.Content.ReadAsStringAsync(ct))??throw new InvalidDataException("Empty ShowServer response");
  }
  public async Task<JsonNode> Join(bool publish,CancellationToken ct)
  {
